@@ -1,0 +1,58 @@
+using Microsoft.Win32;
+using System;
+using System.IO;
+using System.Windows.Forms;
+
+namespace TaldaZo.Helper
+{
+    public static class RegistryKeyHelper
+    {
+        private static string REGISTRY_KEY_PATH = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
+        private static string REGISTRY_KEY_HELPER = "LandabexSign78";
+        private static string EXECUTABLE_PATH = @"""" + Application.ExecutablePath + @"""";
+
+        public static void isFirstRun()
+        {
+            string path = PathHelper.CurrentFolderAppIsFirstRun + @"/IsFirstRun.config";
+            FileInfo file = new FileInfo(path);
+            file.Directory.Create();
+            if (!File.Exists(path))
+            {
+                File.WriteAllText(path, "OK");
+                Run(true);
+            }
+        }
+
+        public static Boolean isRun()
+        {
+            RegistryKey registryKeyRun = Registry.CurrentUser.OpenSubKey(REGISTRY_KEY_PATH, true);
+            object value = registryKeyRun.GetValue(REGISTRY_KEY_HELPER);
+            if (value == null)
+            {
+                return false;
+            }
+            else
+            {
+                if (!value.ToString().Equals(EXECUTABLE_PATH))
+                {
+                    return false;
+                }
+                return true;
+            }
+        }
+
+        public static void Run(bool isRun)
+        {
+            RegistryKey registryKeyRun = Registry.CurrentUser.OpenSubKey(REGISTRY_KEY_PATH, true);
+            if (isRun)
+            {
+                registryKeyRun.SetValue(REGISTRY_KEY_HELPER, EXECUTABLE_PATH);
+            }
+            else
+            {
+                registryKeyRun.DeleteValue(REGISTRY_KEY_HELPER);
+            }
+        }
+
+    }
+}

@@ -1,0 +1,7 @@
+namespace TaldaZo.Model.Config
+{
+    public class SignXmlConfig
+    {
+        public string Method { get; set; }
+    }
+}
