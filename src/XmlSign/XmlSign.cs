@@ -87,7 +87,7 @@ namespace TaldaZo.XmlSign
             return signedXml.GetXml();
         }
 
-        public XmlElement SignWithPrivateKey(string xml, string uri, string SignatureMethod, string DigestMethod, X509Certificate2 cert, AsymmetricAlgorithm PrivateKey, string signatureId, string objectId)
+        public XmlElement SignWithPrivateKey(string XMLData, string Uri, string SignatureAlgorithm, string DigestAlgorithm, X509Certificate2 cert, AsymmetricAlgorithm AsymmetricAlgorithm, string signatureValueId, string signingTimeId)
         {
             XmlDocument xdoc = new XmlDocument();
             xdoc.PreserveWhitespace = true;
@@ -95,20 +95,20 @@ namespace TaldaZo.XmlSign
 
             try
             {
-                xdoc.LoadXml(xml);
+                xdoc.LoadXml(XMLData);
             }
             catch
             {
                 throw new LoadXmlException();
             }
 
-            XmlDocumentFragment xfrag = AddSigningTime(xdoc, signatureId);
+            XmlDocumentFragment xfrag = AddSigningTime(xdoc, signatureValueId);
             SignedXml signedXml = new SignedXml(xdoc);
-            signedXml.SigningKey = PrivateKey;
+            signedXml.SigningKey = AsymmetricAlgorithm;
 
             try
             {
-                return GetSignedXml(signedXml, xfrag, uri, SignatureMethod, DigestMethod, cert, signatureId, objectId);
+                return GetSignedXml(signedXml, xfrag, Uri, SignatureAlgorithm, DigestAlgorithm, cert, signatureValueId, signingTimeId);
             }
             catch (CryptographicException ex)
             {

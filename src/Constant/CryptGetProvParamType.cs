@@ -1,0 +1,6 @@
+namespace TaldaZo.Constant
+{
+    public enum CryptGetProvParamType
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace TaldaZo.Constant
+{
+    public enum TypeLog
+    {
+        INFO,
+        ERROR
+    }
+}

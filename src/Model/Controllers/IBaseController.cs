@@ -1,0 +1,6 @@
+namespace TaldaZo.Model.Controllers
+{
+    public interface IBaseController
+    {
+    }
+}
