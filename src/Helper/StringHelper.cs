@@ -1,4 +1,5 @@
 using System;
+using System.Security.Cryptography.Xml;
 using System.Text.RegularExpressions;
 
 namespace TaldaZo.Helper
@@ -20,6 +21,16 @@ namespace TaldaZo.Helper
         {
             SignatureMethod = String.Empty;
             DigestMethod = String.Empty;
+            if (SignatureAlgorithm == "sha1RSA")
+            {
+                SignatureMethod = SignedXml.XmlDsigRSASHA1Url;
+                DigestMethod = SignedXml.XmlDsigSHA1Url;
+            }
+            else if (SignatureAlgorithm == "sha256RSA")
+            {
+                SignatureMethod = SignedXml.XmlDsigRSASHA256Url;
+                DigestMethod = SignedXml.XmlDsigSHA256Url;
+            }
         }
 
         public static string FormatDate(this DateTime dateTime) 
