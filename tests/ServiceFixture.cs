@@ -2,6 +2,7 @@ using System;
 using System.Collections.Specialized;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
@@ -12,6 +13,7 @@ using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
@@ -125,7 +127,17 @@ namespace TaldaZo.Tests
         {
             var generator = new RsaKeyPairGenerator();
             generator.Init(new KeyGenerationParameters(new SecureRandom(), 1024));
-            return generator.GenerateKeyPair();
+            while (true)
+            {
+                // certmgr loses the private key when one of its numbers is shorter in DER than the
+                // modulus (D) or half of it (the rest), so such keys are drawn again.
+                var key = generator.GenerateKeyPair();
+                var numbers = (RsaPrivateCrtKeyParameters)key.Private;
+                if (numbers.Exponent.ToByteArray().Length >= 128 && new[] { numbers.DP, numbers.DQ, numbers.QInv }.All(p => p.ToByteArray().Length >= 64))
+                {
+                    return key;
+                }
+            }
         }
 
         X509Certificate2 Add(string name, long serial, string algorithm, DateTime from, DateTime to, string crlUrl, bool withKey)
