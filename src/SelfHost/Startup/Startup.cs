@@ -54,7 +54,16 @@ namespace TaldaZo.SelfHost.Startup
         {
             HttpListener listener = (HttpListener)result.AsyncState;
 
-            var context = listener.EndGetContext(result);
+            HttpListenerContext context;
+            try
+            {
+                context = listener.EndGetContext(result);
+            }
+            catch (Exception)
+            {
+                // Stop closed the listener while this wait was pending: there is no request.
+                return;
+            }
             try
             {
                 var responseObj = CreateResponse(context);
