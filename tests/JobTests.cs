@@ -11,6 +11,7 @@ using System.Xml;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using TaldaZo.Helper;
+using TaldaZo.SelfHost.Cross;
 using Xunit;
 
 namespace TaldaZo.Tests
@@ -154,19 +155,27 @@ namespace TaldaZo.Tests
         }
 
         [Fact]
-        public void Routing_AnswersKnownActionsWithCorsAndOthersWith404()
+        public void Routing_AnswersKnownActionsFromAllowedOriginsWithCorsAndOthersWith404()
         {
-            foreach (var (method, path) in new[] { ("POST", "Api/Nothing/Get"), ("POST", "Api/Certificate/Nothing"), ("PUT", "Api/Certificate/Get"), ("POST", "Other/Certificate/Get") })
+            CrossHelper.AllowedOrigins = new[] { "http://page.test" };
+            foreach (var (method, path, origin) in new[] { ("POST", "Api/Nothing/Get", null), ("POST", "Api/Certificate/Nothing", null), ("PUT", "Api/Certificate/Get", null),
+                ("POST", "Other/Certificate/Get", null), ("POST", "Api/Signning/Sign", "http://other.test") })
             {
                 var request = WebRequest.Create(service.Prefix + path);
                 request.Method = method;
                 request.ContentLength = 0;
+                if (origin != null)
+                {
+                    request.Headers["Origin"] = origin;
+                }
                 var error = Assert.Throws<WebException>(() => request.GetResponse());
                 Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)error.Response).StatusCode);
             }
 
-            var get = (HttpWebResponse)WebRequest.Create(service.Prefix + "api/signning/sign").GetResponse();
-            Assert.Equal("*", get.Headers["Access-Control-Allow-Origin"]);
+            var allowed = WebRequest.Create(service.Prefix + "api/signning/sign");
+            allowed.Headers["Origin"] = "http://page.test";
+            var get = (HttpWebResponse)allowed.GetResponse();
+            Assert.Equal("http://page.test", get.Headers["Access-Control-Allow-Origin"]);
             Assert.Equal("*", get.Headers["Access-Control-Allow-Methods"]);
             Assert.Equal("*", get.Headers["Access-Control-Allow-Headers"]);
             Assert.Equal("application/json", get.ContentType);

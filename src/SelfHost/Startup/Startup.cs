@@ -71,7 +71,7 @@ namespace TaldaZo.SelfHost.Startup
                 var data = Encoding.UTF8.GetBytes(str);
                 context.Response.ContentType = "application/json";
 
-                context.Response.Cross();
+                context.Response.Cross(context.Request.Headers["Origin"]);
 
                 context.Response.OutputStream.Write(data, 0, data.Length);
                 context.Response.OutputStream.Flush();
@@ -103,6 +103,7 @@ namespace TaldaZo.SelfHost.Startup
             if (apiAction == null) throw new CustomException();
 
             if (!new List<string>() { "GET", "POST" }.Contains(context.Request.HttpMethod.ToUpper())) throw new CustomException();
+            if (!CrossHelper.IsAllowedOrigin(Request.Headers["Origin"])) throw new CustomException();
 
             var obj = Activator.CreateInstance(apiController.Controller);
             object[] paramers = null;
