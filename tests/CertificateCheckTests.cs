@@ -72,6 +72,7 @@ namespace TaldaZo.Tests
             AssertRefused("Chứng thư số có hiệu lực từ ngày " + StringHelper.FormatDate(service.Future.NotBefore), Sign78s(service.Future.SerialNumber, ServiceFixture.Invoice));
             AssertRefused("Chứng thư số hết hiệu lực từ ngày " + StringHelper.FormatDate(service.Expired.NotAfter), Sign78s(service.Expired.SerialNumber, ServiceFixture.Invoice));
             AssertRefused("Không tìm thấy crl trong chứng thư số", Sign78s(service.NoCrl.SerialNumber, ServiceFixture.Invoice));
+            AssertRefused("Có lỗi xảy ra khi đọc thông tin crl: " + service.UnreachableCrlUrl, Sign78s(service.Unreachable.SerialNumber, ServiceFixture.Invoice));
         }
 
         [Fact]

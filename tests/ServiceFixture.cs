@@ -40,8 +40,9 @@ namespace TaldaZo.Tests
         public const string Invoice = "<HDon><DLHDon Id=\"data\"><SHDon>1</SHDon><TgTien>1000</TgTien></DLHDon><DSCKS></DSCKS></HDon>";
 
         public readonly string CrlUrl = $"http://localhost:{FreePort()}/ca.crl";
+        public readonly string UnreachableCrlUrl = $"http://localhost:{FreePort()}/unreachable.crl";
         public readonly string Prefix = $"http://localhost:{FreePort()}/";
-        public readonly X509Certificate2 Main, Sha1, NoKey, Future, Expired, NoCrl, Revoked;
+        public readonly X509Certificate2 Main, Sha1, NoKey, Future, Expired, NoCrl, Revoked, Unreachable;
 
         readonly string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
         readonly AsymmetricCipherKeyPair caKey = NewKey();
@@ -60,6 +61,7 @@ namespace TaldaZo.Tests
             Expired = Add("expired", 0x0A1B2C3D05, "SHA256WITHRSA", now.AddYears(-1), now.AddDays(-10), CrlUrl, true);
             NoCrl = Add("nocrl", 0x0A1B2C3D06, "SHA256WITHRSA", now.AddDays(-1), now.AddYears(1), null, true);
             Revoked = Add("revoked", 0x0A1B2C3D07, "SHA256WITHRSA", now.AddDays(-1), now.AddYears(1), CrlUrl, true);
+            Unreachable = Add("unreachable", 0x0A1B2C3D08, "SHA256WITHRSA", now.AddDays(-1), now.AddYears(1), UnreachableCrlUrl, true);
 
             var crl = new X509V2CrlGenerator();
             crl.SetIssuerDN(caName);

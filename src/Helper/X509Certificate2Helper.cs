@@ -138,7 +138,7 @@ throw;
 
 /// <summary>
 /// Kiểm tra xem chứng thư có hợp lệ không.
-/// Return null nếu hợp lệ
+/// Return null nếu hợp lệ; CustomException nếu không tải hoặc không đọc được crl
 /// </summary>
 /// <param name="cert"></param>
 /// <param name="url"></param>
@@ -150,17 +150,17 @@ try
 byte[] data = GetCRL(url);
 if(data == null)
 {
-return null;
+throw new CustomException($"Có lỗi xảy ra khi đọc thông tin crl: {url}");
 }
 
 X509Crl crls = (new X509CrlParser()).ReadCrl(data);
 
-return crls?.GetRevokedCertificate(cert.SerialNumber);
+return crls.GetRevokedCertificate(cert.SerialNumber);
 
 }
 catch
 {
-return null;
+throw new CustomException($"Có lỗi xảy ra khi đọc thông tin crl: {url}");
 }
 }
 
