@@ -103,22 +103,23 @@ namespace TaldaZo.Helper
 
                 var crlReq = WebRequest.Create(urlCrl);
                 crlReq.Timeout = 10000; // Setting timeout 10 giây cho request
-                var responseCrlReq = crlReq.GetResponse();
-                var streamDataCrl = responseCrlReq.GetResponseStream();
-
-                int bytesRead;
-                byte[] buffer = new byte[16384];
-                using (var memStream = new MemoryStream())
+                using (var responseCrlReq = crlReq.GetResponse())
+                using (var streamDataCrl = responseCrlReq.GetResponseStream())
                 {
-                    while ((bytesRead = streamDataCrl.Read(buffer, 0, buffer.Length)) > 0)
+                    int bytesRead;
+                    byte[] buffer = new byte[16384];
+                    using (var memStream = new MemoryStream())
                     {
-                        memStream.Write(buffer, 0, bytesRead);
+                        while ((bytesRead = streamDataCrl.Read(buffer, 0, buffer.Length)) > 0)
+                        {
+                            memStream.Write(buffer, 0, bytesRead);
+                        }
+                        cache = memStream.ToArray();
                     }
-                    cache = memStream.ToArray();
-                }
 
-                streamDataCrl.Close();
-                responseCrlReq.Close();
+                    streamDataCrl.Close();
+                    responseCrlReq.Close();
+                }
 
                 CacheCrl(urlCrl, cache);
 

@@ -219,9 +219,9 @@ else
 WebRequest webRequest = HttpWebRequest.Create(urlCrl.ToLower());
 webRequest.Timeout = 10000; //10s
 
-WebResponse webResponse = webRequest.GetResponse();
-
-Stream stream = webResponse.GetResponseStream();
+using (WebResponse webResponse = webRequest.GetResponse())
+using (Stream stream = webResponse.GetResponseStream())
+{
 byte[] buffer = new byte[16 * 1024];
 using (MemoryStream ms = new MemoryStream())
 {
@@ -234,6 +234,7 @@ result = ms.ToArray();
 }
 stream.Close();
 webResponse.Close();
+}
 
 FileHelper.CacheCrl(urlCrl, result);
 //cache crl.
