@@ -25,32 +25,36 @@ namespace TaldaZo.Helper
 
         public static Boolean isRun()
         {
-            RegistryKey registryKeyRun = Registry.CurrentUser.OpenSubKey(REGISTRY_KEY_PATH, true);
-            object value = registryKeyRun.GetValue(REGISTRY_KEY_HELPER);
-            if (value == null)
+            using (RegistryKey registryKeyRun = Registry.CurrentUser.OpenSubKey(REGISTRY_KEY_PATH, true))
             {
-                return false;
-            }
-            else
-            {
-                if (!value.ToString().Equals(EXECUTABLE_PATH))
+                object value = registryKeyRun.GetValue(REGISTRY_KEY_HELPER);
+                if (value == null)
                 {
                     return false;
                 }
-                return true;
+                else
+                {
+                    if (!value.ToString().Equals(EXECUTABLE_PATH))
+                    {
+                        return false;
+                    }
+                    return true;
+                }
             }
         }
 
         public static void Run(bool isRun)
         {
-            RegistryKey registryKeyRun = Registry.CurrentUser.OpenSubKey(REGISTRY_KEY_PATH, true);
-            if (isRun)
+            using (RegistryKey registryKeyRun = Registry.CurrentUser.OpenSubKey(REGISTRY_KEY_PATH, true))
             {
-                registryKeyRun.SetValue(REGISTRY_KEY_HELPER, EXECUTABLE_PATH);
-            }
-            else
-            {
-                registryKeyRun.DeleteValue(REGISTRY_KEY_HELPER);
+                if (isRun)
+                {
+                    registryKeyRun.SetValue(REGISTRY_KEY_HELPER, EXECUTABLE_PATH);
+                }
+                else
+                {
+                    registryKeyRun.DeleteValue(REGISTRY_KEY_HELPER, false);
+                }
             }
         }
 
