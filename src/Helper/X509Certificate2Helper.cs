@@ -90,9 +90,9 @@ private static string GetCertCRL(this X509Certificate2 cert)
 {
 try
 {
-X509CertificateStructure accplub = X509CertificateStructure.GetInstance(Asn1Object.FromByteArray(cert.RawData));
+X509CertificateStructure certificateStructure = X509CertificateStructure.GetInstance(Asn1Object.FromByteArray(cert.RawData));
 
-X509Extensions extensions = accplub.TbsCertificate.Extensions;
+X509Extensions extensions = certificateStructure.TbsCertificate.Extensions;
 if (extensions == null)
 return null;
 
