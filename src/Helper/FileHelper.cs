@@ -13,19 +13,19 @@ namespace TaldaZo.Helper
     {
         public static void ClearCrlFolder()
         {
-            var pathRoot = PathHelper.CurrentFolderClr;
+            var pathRoot = PathHelper.CurrentFolderCrl;
             var date = DateTime.Now.ToString("ddMMyyyy");
             var path = Path.Combine(pathRoot, date);
 
             //Tạo foler
-            FileInfo fileSaveCLr = new FileInfo(pathRoot);
-            fileSaveCLr.Directory.Create();
+            FileInfo fileSaveCrl = new FileInfo(pathRoot);
+            fileSaveCrl.Directory.Create();
 
-            FileInfo fileSaveCLrOnDate = new FileInfo(path);
-            fileSaveCLrOnDate.Directory.Create();
+            FileInfo fileSaveCrlOnDate = new FileInfo(path);
+            fileSaveCrlOnDate.Directory.Create();
 
-            DirectoryInfo dirClr = new DirectoryInfo(pathRoot);
-            foreach (var item in dirClr.GetDirectories())
+            DirectoryInfo dirCrl = new DirectoryInfo(pathRoot);
+            foreach (var item in dirCrl.GetDirectories())
             {
                 item.Delete(true);
             }
@@ -33,20 +33,20 @@ namespace TaldaZo.Helper
 
         public static string GetPathCrl(string urlCrl)
         {
-            var pathRoot = PathHelper.CurrentFolderClr;
+            var pathRoot = PathHelper.CurrentFolderCrl;
             var date = DateTime.Now.ToString("ddMMyyyy");
             var path = Path.Combine(pathRoot, date);
 
             //Tạo foler
-            FileInfo fileSaveCLr = new FileInfo(pathRoot);
-            fileSaveCLr.Directory.Create();
+            FileInfo fileSaveCrl = new FileInfo(pathRoot);
+            fileSaveCrl.Directory.Create();
 
-            FileInfo fileSaveCLrOnDate = new FileInfo(path);
-            fileSaveCLrOnDate.Directory.Create();
+            FileInfo fileSaveCrlOnDate = new FileInfo(path);
+            fileSaveCrlOnDate.Directory.Create();
 
             //Xóa thư mục k cùng ngày
-            DirectoryInfo dirClr = new DirectoryInfo(pathRoot);
-            foreach (var item in dirClr.GetDirectories())
+            DirectoryInfo dirCrl = new DirectoryInfo(pathRoot);
+            foreach (var item in dirCrl.GetDirectories())
             {
                 if (!item.Name.Equals(date))
                 {
@@ -190,6 +190,6 @@ namespace TaldaZo.Helper
         public static string CurrentFolderAppTypeSignXml = Path.Combine(CurrentFolderApp, "TypeSignXml");
         public static string CurrentFolderAppSignXmlConfig = Path.Combine(CurrentFolderApp, "SignXmlConfig");
         public static string CurrentFolderAppIsFirstRun = Path.Combine(CurrentFolderApp, "IsFirstRun");
-        public static string CurrentFolderClr = Path.Combine(CurrentFolderApp, "Clr");
+        public static string CurrentFolderCrl = Path.Combine(CurrentFolderApp, "Clr");
     }
 }

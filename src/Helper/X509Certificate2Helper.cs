@@ -85,7 +85,7 @@ store.Close();
 }
 }
 
-#region clr
+#region crl
 private static string GetCertCRL(this X509Certificate2 cert)
 {
 try
@@ -169,7 +169,7 @@ throw new CustomException($"Có lỗi xảy ra khi đọc thông tin crl: {url}"
 /// </summary>
 /// <param name="cert"></param>
 /// <returns>Return null if not found error</returns>
-public static CrlResult GetClr(this X509Certificate2 cert)
+public static CrlResult GetCrlResult(this X509Certificate2 cert)
 {
 CrlResult result = null;
 

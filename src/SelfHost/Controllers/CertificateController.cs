@@ -224,13 +224,13 @@ namespace TaldaZo.SelfHost.Controllers
                                 // A non-null result means the certificate is listed as revoked; a
                                 // lookup that throws also rejects this certificate rather than
                                 // signing without the check.
-                                CrlResult clr = X509Certificate2Helper.GetClr(certificate);
-                                if ( clr != null )
+                                CrlResult crl = X509Certificate2Helper.GetCrlResult(certificate);
+                                if ( crl != null )
                                 {
                                     // The client's clock is included because the revocation date
                                     // and the validity checks above are all judged against local
                                     // time.
-                                    Exceptions.Add(new CustomException("Chứng thư số " + StringHelper.KeepLetterAndNumber(clr.Serial).ToUpper() + " đã bị thu hồi vào ngày " + StringHelper.FormatDate(clr.CertRevokedDate) + " theo link crl " + clr.CrlUrl + ". Thời gian hiện tại của máy khách là " + StringHelper.FormatDate(DateTime.Now)));
+                                    Exceptions.Add(new CustomException("Chứng thư số " + StringHelper.KeepLetterAndNumber(crl.Serial).ToUpper() + " đã bị thu hồi vào ngày " + StringHelper.FormatDate(crl.CertRevokedDate) + " theo link crl " + crl.CrlUrl + ". Thời gian hiện tại của máy khách là " + StringHelper.FormatDate(DateTime.Now)));
                                     continue;
                                 }
                             }
