@@ -133,8 +133,8 @@ namespace TaldaZo.Helper
 
         public static void SaveSignXmlConfig(SignXmlConfig config, X509Certificate2 cert)
         {
-            var endCodeCert = StringHelper.KeepLetterAndNumber(cert.SerialNumber).ToUpper();
-            var path = PathHelper.CurrentFolderAppSignXmlConfig + "/" + $"{endCodeCert}" + ".config";
+            var certSerial = StringHelper.KeepLetterAndNumber(cert.SerialNumber).ToUpper();
+            var path = PathHelper.CurrentFolderAppSignXmlConfig + "/" + $"{certSerial}" + ".config";
             FileInfo fileSaveConfig = new FileInfo(path);
             fileSaveConfig.Directory.Create();
             if (File.Exists(path))
@@ -158,8 +158,8 @@ namespace TaldaZo.Helper
 
             //Nếu có file config tương ứng với cert
 
-            var endCodeCert = StringHelper.KeepLetterAndNumber(cert.SerialNumber).ToUpper();
-            var path = PathHelper.CurrentFolderAppSignXmlConfig + "/" + $"{endCodeCert}" + ".config";
+            var certSerial = StringHelper.KeepLetterAndNumber(cert.SerialNumber).ToUpper();
+            var path = PathHelper.CurrentFolderAppSignXmlConfig + "/" + $"{certSerial}" + ".config";
             if (!File.Exists(path))
             {
                 return config;
