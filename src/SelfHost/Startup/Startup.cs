@@ -92,30 +92,30 @@ namespace TaldaZo.SelfHost.Startup
         {
             var Request = context.Request;
             var uriTail = Request.Url.AbsolutePath;
-            var _SplitUrl = uriTail.Split(new[] { "/" }, StringSplitOptions.RemoveEmptyEntries).ToList();
-            if (_SplitUrl.Count != 3) throw new CustomException();
-            if (!_SplitUrl[0].ToUpper().Equals("Api".ToUpper())) throw new CustomException();
+            var splitUrl = uriTail.Split(new[] { "/" }, StringSplitOptions.RemoveEmptyEntries).ToList();
+            if (splitUrl.Count != 3) throw new CustomException();
+            if (!splitUrl[0].ToUpper().Equals("Api".ToUpper())) throw new CustomException();
 
-            var apiController = _RouterApis.Where(p => p.Controller.Name.ToUpper().Equals($"{_SplitUrl[1]}Controller".ToUpper())).SingleOrDefault();
+            var apiController = _RouterApis.Where(p => p.Controller.Name.ToUpper().Equals($"{splitUrl[1]}Controller".ToUpper())).SingleOrDefault();
             if (apiController == null) throw new CustomException();
 
-            var apiAction = apiController.Actions.Where(p => p.Name.ToUpper().Equals(_SplitUrl[2].ToUpper())).SingleOrDefault();
+            var apiAction = apiController.Actions.Where(p => p.Name.ToUpper().Equals(splitUrl[2].ToUpper())).SingleOrDefault();
             if (apiAction == null) throw new CustomException();
 
             if (!new List<string>() { "GET", "POST" }.Contains(context.Request.HttpMethod.ToUpper())) throw new CustomException();
             if (!CrossHelper.IsAllowedOrigin(Request.Headers["Origin"])) throw new CustomException();
 
             var obj = Activator.CreateInstance(apiController.Controller);
-            object[] paramers = null;
+            object[] parameters = null;
             if (apiAction.GetParameters().Count() != 0)
             {
                 var body = new StreamReader(Request.InputStream, Request.ContentEncoding).ReadToEnd();
                 var dict = QueryStringHelper.QueryStringToDict(body);
                 var dictString = SerializeObject(dict);
 
-                paramers = apiAction.GetParameters().Select(p => DeserializeObject(dictString, p.ParameterType)).ToArray();
+                parameters = apiAction.GetParameters().Select(p => DeserializeObject(dictString, p.ParameterType)).ToArray();
             }
-            return apiAction.Invoke(obj, paramers);
+            return apiAction.Invoke(obj, parameters);
         }
 
         public class UpperCaseContractResolver : DefaultContractResolver
