@@ -8,7 +8,7 @@ namespace TaldaZo.Helper
     public static class RegistryKeyHelper
     {
         private static string REGISTRY_KEY_PATH = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
-        private static string REGISTRY_KEY_HELPER = "LandabexSign78";
+        private static string REGISTRY_VALUE_NAME = "LandabexSign78";
         private static string EXECUTABLE_PATH = @"""" + Application.ExecutablePath + @"""";
 
         public static void isFirstRun()
@@ -27,7 +27,7 @@ namespace TaldaZo.Helper
         {
             using (RegistryKey registryKeyRun = Registry.CurrentUser.OpenSubKey(REGISTRY_KEY_PATH, true))
             {
-                object value = registryKeyRun.GetValue(REGISTRY_KEY_HELPER);
+                object value = registryKeyRun.GetValue(REGISTRY_VALUE_NAME);
                 if (value == null)
                 {
                     return false;
@@ -49,11 +49,11 @@ namespace TaldaZo.Helper
             {
                 if (isRun)
                 {
-                    registryKeyRun.SetValue(REGISTRY_KEY_HELPER, EXECUTABLE_PATH);
+                    registryKeyRun.SetValue(REGISTRY_VALUE_NAME, EXECUTABLE_PATH);
                 }
                 else
                 {
-                    registryKeyRun.DeleteValue(REGISTRY_KEY_HELPER, false);
+                    registryKeyRun.DeleteValue(REGISTRY_VALUE_NAME, false);
                 }
             }
         }
