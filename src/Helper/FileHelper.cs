@@ -116,9 +116,6 @@ namespace TaldaZo.Helper
                         }
                         cache = memStream.ToArray();
                     }
-
-                    streamDataCrl.Close();
-                    responseCrlReq.Close();
                 }
 
                 CacheCrl(urlCrl, cache);

@@ -232,8 +232,6 @@ ms.Write(buffer, 0, read);
 }
 result = ms.ToArray();
 }
-stream.Close();
-webResponse.Close();
 }
 
 FileHelper.CacheCrl(urlCrl, result);
